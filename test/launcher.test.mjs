@@ -13,7 +13,11 @@ import path from 'node:path';
 const buildId = JSON.parse(fs.readFileSync(path.join(root, 'build-info.json'), 'utf8')).buildId;
 const usedPorts = [];
 const tempDir = () => fs.mkdtempSync(path.join(os.tmpdir(), 'abcd-launch-'));
-const newPort = async () => usedPorts[usedPorts.push(await freePort()) - 1];
+async function newPort() {
+  const port = await freePort();
+  usedPorts.push(port);
+  return port;
+}
 
 // Starts the launcher and, with a key, answers the message box that it shows; resolves to its
 // exit code and launcher.log.
