@@ -3,7 +3,7 @@
 import { test, after } from 'node:test';
 import assert from 'node:assert/strict';
 import { spawn, execFileSync } from 'node:child_process';
-import { root, url, status, freePort, startService } from './service.mjs';
+import { root, status, shutdown, freePort, startService } from './service.mjs';
 import { once } from 'node:events';
 import fs from 'node:fs';
 import net from 'node:net';
@@ -45,7 +45,7 @@ async function startOtherBuild(port, home) {
   return startService(dir, port, home);
 }
 
-after(() => Promise.all(usedPorts.map(port => fetch(url(port, '/api/shutdown'), { method: 'POST' }).catch(() => {}))));
+after(() => Promise.all(usedPorts.map(port => shutdown(port).catch(() => {}))));
 
 test('a fresh launch starts the service, a second one reuses it', async () => {
   const port = await newPort();

@@ -2,7 +2,7 @@
 // the kept grading across a restart, and the operation log.
 import { test, after } from 'node:test';
 import assert from 'node:assert/strict';
-import { root, url, freePort, startService } from './service.mjs';
+import { root, url, shutdown, freePort, startService } from './service.mjs';
 import fs from 'node:fs';
 import os from 'node:os';
 import path from 'node:path';
@@ -11,10 +11,10 @@ import ExcelJS from 'exceljs';
 const home = fs.mkdtempSync(path.join(os.tmpdir(), 'abcd-service-'));
 const port = await freePort();
 // Only a failed test leaves the service running.
-after(() => fetch(url(port, '/api/shutdown'), { method: 'POST' }).catch(() => {}));
+after(() => shutdown(port).catch(() => {}));
 
 async function stopService({ exited }) {
-  await fetch(url(port, '/api/shutdown'), { method: 'POST' });
+  await shutdown(port);
   await exited;
 }
 

@@ -7,6 +7,8 @@ import path from 'node:path';
 export const root = path.resolve(import.meta.dirname, '..');
 export const url = (port, route) => `http://127.0.0.1:${port}${route}`;
 export const status = async port => (await fetch(url(port, '/api/status'))).json();
+// The service's own way out, as one build replacing another uses it.
+export const shutdown = port => fetch(url(port, '/api/shutdown'), { method: 'POST' });
 
 export async function freePort() {
   const probe = net.createServer().listen(0, '127.0.0.1');
@@ -23,7 +25,7 @@ export async function startService(dir, port, home) {
   const exited = once(service, 'exit');
   for (let i = 0; i < 100; i++) {
     const answer = await status(port).catch(() => null);
-    if (answer) return { service, exited, runtimeId: answer.runtimeId };
+    if (answer) return { exited, runtimeId: answer.runtimeId };
     await new Promise(resolve => setTimeout(resolve, 100));
   }
   service.kill();
